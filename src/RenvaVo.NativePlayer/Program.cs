@@ -44,6 +44,7 @@ internal sealed class MultiviewForm : Form
     private bool paused;
     private int desiredVolume = 85;
     private bool desiredMuted;
+    internal Task Released { get; private set; } = Task.CompletedTask;
 
     public MultiviewForm(PlaybackRequest request, NativeIpcChannel ipc)
     {
@@ -251,6 +252,6 @@ internal sealed class MultiviewForm : Form
         if (closing) return; closing = true; pulse.Stop(); pulse.Dispose();
         foreach (var view in videos) view.MediaPlayer = null;
         channel.Send(StringTable.Text020(), new Dictionary<string, object> { [StringTable.Text021()] = 0, [StringTable.Text022()] = 0, [StringTable.Text023()] = false });
-        _ = Task.Run(async () => { await Task.WhenAll(loads); foreach (var player in players) { player.Stop(); player.Dispose(); } engine.Dispose(); });
+        Released = Task.Run(async () => { await Task.WhenAll(loads); foreach (var player in players) { player.Stop(); player.Dispose(); } engine.Dispose(); });
     }
 }
