@@ -194,6 +194,7 @@ internal sealed class MultiviewForm : Form
     {
         focused = slot; grid.SuspendLayout();
         for (var i = 0; i < cells.Count; i++) { cells[i].Visible = slot < 0 || slot == i; grid.SetCellPosition(cells[i], slot == i ? new TableLayoutPanelCellPosition(0, 0) : new TableLayoutPanelCellPosition(i % 2, i / 2)); grid.SetColumnSpan(cells[i], slot == i ? 2 : 1); grid.SetRowSpan(cells[i], slot == i ? 2 : 1); }
+        if (slot >= 0) grid.Controls.SetChildIndex(cells[slot], 0);
         grid.ResumeLayout();
     }
 
