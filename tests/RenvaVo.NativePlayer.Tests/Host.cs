@@ -51,9 +51,9 @@ internal sealed class Host : IDisposable
     {
         var clock = Stopwatch.StartNew();
         var last = "";
-        while (clock.Elapsed.TotalSeconds < 60 && Messages.TryTake(out last, TimeSpan.FromSeconds(60)))
+        while (clock.Elapsed.TotalSeconds < 60 && Messages.TryTake(out var line, TimeSpan.FromSeconds(60)))
         {
-            var message = JsonDocument.Parse(last).RootElement;
+            var message = JsonDocument.Parse(last = line).RootElement;
             if (condition(message)) return message;
         }
         throw new TimeoutException("no such message; the last: " + last);
