@@ -11,9 +11,9 @@ using RenvaVo.NativePlayer;
 
 namespace MultiviewPlayer;
 
-internal static class Program2
+internal static class ApplicationConfiguration
 {
-    public static void ConfigureVisualStyles()
+    public static void Initialize()
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);

@@ -12,7 +12,7 @@ internal static class Program
     [STAThread]
     internal static void Main(string[] args)
     {
-        Program2.ConfigureVisualStyles();
+        ApplicationConfiguration.Initialize();
         Core.Initialize();
         var request = JsonSerializer.Deserialize<PlaybackRequest>(File.ReadAllText(args[0]), NativeIpcChannel.Json)!;
         var form = new MultiviewForm(request, new NativeIpcChannel());
