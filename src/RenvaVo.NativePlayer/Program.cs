@@ -82,7 +82,7 @@ internal sealed class MultiviewForm : Form
             var row = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, WrapContents = false };
             var audio = Action($"{StringTable.Text010()}{i + 1}"); audio.Click += (_, _) => Audio(slot); audioButtons.Add(audio);
             var focus = Action(StringTable.Text011()); focus.Click += (_, _) => Focus(focused == slot ? -1 : slot);
-            var reload = Action(StringTable.Text012()); reload.Click += (_, _) => { if (!loads[slot].IsCompleted || paused || deniedViews[slot]) return; recovery[slot].Reset(DateTime.UtcNow); loads[slot] = Load(slot, stream.Url); };
+            var reload = Action(StringTable.Text012()); reload.Click += (_, _) => { if (!loads[slot].IsCompleted || paused || deniedViews[slot]) return; recovery[slot].Reset(DateTime.UtcNow); loads[slot] = LoadStream(slot, stream.Url); };
             row.Controls.AddRange(new Control[] { audio, focus, reload });
             var title = new Label { Dock = DockStyle.Top, Height = 48, Text = stream.Title + StringTable.Text013(), AutoEllipsis = true, Padding = new Padding(8), ForeColor = Color.White };
             statuses.Add(title);
@@ -98,7 +98,7 @@ internal sealed class MultiviewForm : Form
         }
         if (request.Streams.Length == 2) { grid.RowStyles[0].Height = 100; grid.RowStyles[1].Height = 0; }
 
-        Shown += (_, _) => { Audio(0); for (var i = 0; i < players.Count; i++) loads[i] = Load(i, request.Streams[i].Url); pulse.Start(); };
+        Shown += (_, _) => { Audio(0); for (var i = 0; i < players.Count; i++) loads[i] = LoadStream(i, request.Streams[i].Url); pulse.Start(); };
         pulse.Tick += (_, _) => Pulse();
         KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) { if (focused >= 0) Focus(-1); else Close(); e.Handled = true; } if ((int)e.KeyCode is >= (int)Keys.D1 and <= (int)Keys.D4) Audio(Math.Min((int)e.KeyCode - (int)Keys.D1, players.Count - 1)); };
         FormClosing += OnClosing;
@@ -106,7 +106,7 @@ internal sealed class MultiviewForm : Form
 
     private static Button Action(string text) => new() { Text = text, AutoSize = true, Height = 36, BackColor = Color.FromArgb(75, 54, 161), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, TabStop = true };
 
-    private Task Load(int slot, string url)
+    private Task LoadStream(int slot, string url)
     {
         recovery[slot].ResetWindow(DateTime.UtcNow);
         statuses[slot].Text = StringTable.Text014();
@@ -222,7 +222,7 @@ internal sealed class MultiviewForm : Form
             var position = players[i].Time + (statistics?.DecodedVideo ?? 0) + (statistics?.DecodedAudio ?? 0);
             recovery[i].RecordSample(DateTime.UtcNow, position, paused);
             if (!recovery[i].TryAttemptRetry(DateTime.UtcNow, paused, false)) { if (recovery[i].Exhausted) statuses[i].Text = StringTable.Text104(); continue; }
-            loads[i] = Load(i, streamUrls[i]);
+            loads[i] = LoadStream(i, streamUrls[i]);
         }
 
         channel.Send(StringTable.Text067(), new Dictionary<string, object>
