@@ -66,8 +66,8 @@ internal sealed class MultiviewForm : Form
         };
         controls.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); controls.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120)); controls.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 140));
         controls.Controls.Add(summary, 0, 0);
-        pauseButton = Action(StringTable.Text008()); pauseButton.Click += (_, _) => Paused(!paused); controls.Controls.Add(pauseButton, 1, 0);
-        var closeButton = Action(StringTable.Text009()); closeButton.Click += (_, _) => Close(); controls.Controls.Add(closeButton, 2, 0);
+        pauseButton = ActionButton(StringTable.Text008()); pauseButton.Click += (_, _) => Paused(!paused); controls.Controls.Add(pauseButton, 1, 0);
+        var closeButton = ActionButton(StringTable.Text009()); closeButton.Click += (_, _) => Close(); controls.Controls.Add(closeButton, 2, 0);
         Controls.Add(grid); Controls.Add(controls);
 
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
@@ -80,9 +80,9 @@ internal sealed class MultiviewForm : Form
             var cell = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(32, 35, 50), Padding = new Padding(3), Margin = new Padding(4) };
             var video = new VideoView { Dock = DockStyle.Fill, BackColor = Color.Black, MediaPlayer = player }; videos.Add(video);
             var row = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, WrapContents = false };
-            var audio = Action($"{StringTable.Text010()}{i + 1}"); audio.Click += (_, _) => Audio(slot); audioButtons.Add(audio);
-            var focus = Action(StringTable.Text011()); focus.Click += (_, _) => Focus(focused == slot ? -1 : slot);
-            var reload = Action(StringTable.Text012()); reload.Click += (_, _) => { if (!loads[slot].IsCompleted || paused || deniedViews[slot]) return; recovery[slot].Reset(DateTime.UtcNow); loads[slot] = LoadStream(slot, stream.Url); };
+            var audio = ActionButton($"{StringTable.Text010()}{i + 1}"); audio.Click += (_, _) => Audio(slot); audioButtons.Add(audio);
+            var focus = ActionButton(StringTable.Text011()); focus.Click += (_, _) => Focus(focused == slot ? -1 : slot);
+            var reload = ActionButton(StringTable.Text012()); reload.Click += (_, _) => { if (!loads[slot].IsCompleted || paused || deniedViews[slot]) return; recovery[slot].Reset(DateTime.UtcNow); loads[slot] = LoadStream(slot, stream.Url); };
             row.Controls.AddRange(new Control[] { audio, focus, reload });
             var title = new Label { Dock = DockStyle.Top, Height = 48, Text = stream.Title + StringTable.Text013(), AutoEllipsis = true, Padding = new Padding(8), ForeColor = Color.White };
             statuses.Add(title);
@@ -104,7 +104,7 @@ internal sealed class MultiviewForm : Form
         FormClosing += OnClosing;
     }
 
-    private static Button Action(string text) => new() { Text = text, AutoSize = true, Height = 36, BackColor = Color.FromArgb(75, 54, 161), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, TabStop = true };
+    private static Button ActionButton(string text) => new() { Text = text, AutoSize = true, Height = 36, BackColor = Color.FromArgb(75, 54, 161), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, TabStop = true };
 
     private Task LoadStream(int slot, string url)
     {
