@@ -100,7 +100,7 @@ internal sealed class MultiviewForm : Form
 
         Shown += (_, _) => { Audio(0); for (var i = 0; i < players.Count; i++) loads[i] = LoadStream(i, request.Streams[i].Url); pulse.Start(); };
         pulse.Tick += (_, _) => Pulse();
-        KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) { if (focused >= 0) Focus(-1); else Close(); e.Handled = true; } if ((int)e.KeyCode is >= (int)Keys.D1 and <= (int)Keys.D4) Audio(Math.Min((int)e.KeyCode - (int)Keys.D1, players.Count - 1)); };
+        KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) { if (focused >= 0) Focus(-1); else Close(); e.Handled = true; } if (e.KeyCode is >= Keys.D1 and <= Keys.D4) Audio(Math.Min(e.KeyCode - Keys.D1, players.Count - 1)); };
         FormClosing += OnClosing;
     }
 
