@@ -75,7 +75,7 @@ internal sealed class MultiviewForm : Form
         for (var i = 0; i < request.Streams.Length; i++)
         {
             var slot = i; var stream = request.Streams[i];
-            var player = new MediaPlayer(engine) { Mute = i != 0, Volume = i == 0 ? 85 : 0, EnableMouseInput = false, EnableKeyInput = false };
+            var player = new MediaPlayer(engine) { Mute = i != 0, Volume = i == 0 ? desiredVolume : 0, EnableMouseInput = false, EnableKeyInput = false };
             players.Add(player);
             var cell = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(32, 35, 50), Padding = new Padding(3), Margin = new Padding(4) };
             var video = new VideoView { Dock = DockStyle.Fill, BackColor = Color.Black, MediaPlayer = player }; videos.Add(video);
