@@ -38,7 +38,7 @@ public class RetryPolicyTests
     }
 
     [Fact]
-    public void PauseAndTheHoldingFlagPreventRetries()
+    public void PauseAndSeekingPreventRetries()
     {
         var policy = new RetryPolicy();
         policy.ResetWindow(Start);
